@@ -27,6 +27,7 @@ using Sellevan.HomeAway.Engine.Pyng;
 using Sellevan.HomeAway.Engine.Troubleshooting;
 using Sellevan.HomeAway.Engine.Week;
 using Sellevan.Logging.Abstractions;
+using EventLogEntry = Sellevan.Selvilin.HomeAway.Commissioning.EventLogEntry;
 
 namespace Sellevan.Selvilin.HomeAway
 {
@@ -1265,6 +1266,7 @@ namespace Sellevan.Selvilin.HomeAway
             HomeAwaySettingsStore.Save(_settings);
 
             RegisterRoomCapabilities(rooms);
+            NotifyAllRoomStates();
             // The definition file is rewritten on every refresh. The changed flag gates only the
             // definition-changed event.
             RefreshUi();

@@ -7,7 +7,7 @@ namespace Sellevan.Selvilin.HomeAway.Data
     using System.Data;
     using System.Linq;
 
-    using File = Crestron.SimplSharp.CrestronIO.File;
+    using File = global::Crestron.SimplSharp.CrestronIO.File;
 
     /// <summary>
     /// SQLite implementation of <see cref="ILightingRepository"/>.
@@ -263,7 +263,7 @@ namespace Sellevan.Selvilin.HomeAway.Data
                 }
                 catch (Exception ex)
                 {
-                    Crestron.SimplSharp.CrestronConsole.PrintLine("[HomeAway] Database read failed: " + ex.GetBaseException().Message);
+                    global::Crestron.SimplSharp.CrestronConsole.PrintLine("[HomeAway] Database read failed: " + ex.GetBaseException().Message);
                     return default(T);
                 }
             }
@@ -283,7 +283,7 @@ namespace Sellevan.Selvilin.HomeAway.Data
                 }
                 catch (Exception ex)
                 {
-                    Crestron.SimplSharp.CrestronConsole.PrintLine("[HomeAway] Database write failed: " + ex.GetBaseException().Message);
+                    global::Crestron.SimplSharp.CrestronConsole.PrintLine("[HomeAway] Database write failed: " + ex.GetBaseException().Message);
                 }
             }
         }

@@ -49,7 +49,7 @@ namespace Sellevan.Selvilin.HomeAway.Licensing
         {
             if (IsEnabledForLevel(level))
             {
-                Crestron.SimplSharp.CrestronConsole.PrintLine(Prefix + message);
+                global::Crestron.SimplSharp.CrestronConsole.PrintLine(Prefix + message);
             }
         }
 
@@ -66,7 +66,7 @@ namespace Sellevan.Selvilin.HomeAway.Licensing
         /// <inheritdoc />
         public void Exception(Exception exception, string message)
         {
-            Crestron.SimplSharp.CrestronConsole.PrintLine(Prefix + message + " : " + exception?.ToString());
+            global::Crestron.SimplSharp.CrestronConsole.PrintLine(Prefix + message + " : " + exception?.ToString());
         }
 
         /// <inheritdoc />
@@ -96,7 +96,7 @@ namespace Sellevan.Selvilin.HomeAway.Licensing
         /// Placeholders beyond the args are left as they are. When nothing was substituted, the args
         /// are appended so they are not discarded.
         /// </remarks>
-        private static string SafeFormat(string message, object[] args)
+        internal static string SafeFormat(string message, object[] args)
         {
             if (args == null || args.Length == 0)
             {

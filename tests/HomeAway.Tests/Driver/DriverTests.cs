@@ -5,6 +5,7 @@ using System.Linq;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
+using Sellevan.HomeAway.Engine.Playback;
 using Sellevan.Selvilin.HomeAway;
 using Sellevan.Selvilin.HomeAway.Data;
 using Sellevan.Selvilin.HomeAway.Pyng;
@@ -73,6 +74,12 @@ namespace HomeAway.Tests.Driver
                 Assert.Contains("licenceText", ui);
                 Assert.DoesNotContain("goAway", ui);
                 Assert.Contains("label=\"Kitchen\"", ui);
+
+                // Refreshing the rooms republishes every room's state.
+                var changes = new List<string>();
+                c.Entity.PropertyChanged += (id, value) => { lock (changes) changes.Add(id + "=" + value); };
+                Run(c, "extension:doCommand", new Dictionary<string, DriverEntityValue> { { "command", new DriverEntityValue("refreshRooms") } });
+                Drivers.WaitFor(() => { lock (changes) return changes.Contains("roomStatusText2=Included"); });
             }
             Assert.Contains("noRooms", HomeAwayUi.Build(true, null, true, true));
         }
@@ -123,6 +130,25 @@ namespace HomeAway.Tests.Driver
         }
 
         [Fact]
+        public void Vacation_mode_resumes_on_load_and_ends_on_its_return_date()
+        {
+            HomeAwaySettingsStore.Save(new HomeAwaySettings { AwayModeActive = true });
+            using (var c = Drivers.Load("resume"))
+            {
+                Assert.Equal("True", Text(c, "activeMode"));
+                Assert.NotEqual(PlaybackMode.None, HomeAwaySettingsStore.Load().ResolvedMode);
+                Assert.StartsWith("Vacation Mode is paused", Text(c, "modeStatusText"));
+            }
+
+            HomeAwaySettingsStore.Save(new HomeAwaySettings { AwayModeActive = true, AwayUntil = DateTime.Today });
+            using (var c = Drivers.Load("return"))
+            {
+                Assert.Equal("False", Text(c, "activeMode"));
+                Assert.Contains(Drivers.Entity(c).GetEventLog(), e => e.Message == "Vacation Mode stopped; recording resumed.");
+            }
+        }
+
+        [Fact]
         public void Configuration_rejects_an_empty_key_a_refused_key_and_a_bad_latitude_and_saves_a_location()
         {
             using (var c = Drivers.Load("config"))
@@ -158,7 +184,9 @@ namespace HomeAway.Tests.Driver
                 Assert.Equal(3, Drivers.Api(c, "rooms").Count());
                 Assert.Equal("6:00 - 9:59", (string)Drivers.Api(c, "av-events")["MorningRange"]);
                 Assert.NotEmpty(Drivers.Api(c, "event-log"));
-                Assert.Equal(2, (int)Drivers.Api(c, "troubleshoot")["Checks"][0]["Status"]);
+                // Licence fails; the processor, rooms, scenes and database pass; recording is skipped
+                // unlicensed; coverage only warns on an empty week.
+                Assert.Equal(new[] { 2, 0, 0, 0, 0, 0, 0, 3, 1 }, Drivers.Api(c, "troubleshoot")["Checks"].Select(x => (int)x["Status"]));
                 Assert.False((bool)Drivers.Api(c, "set-mode", "{\"Away\":true}")["Ok"]);
                 Assert.False((bool)Drivers.Api(c, "force-record", "")["Ok"]);
                 Assert.False((bool)Drivers.Api(c, "recall-scene", "{\"SceneId\":20}")["Ok"]);

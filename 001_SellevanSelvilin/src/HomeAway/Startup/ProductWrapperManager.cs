@@ -14,14 +14,13 @@ namespace Sellevan.Selvilin.HomeAway.Startup
     {
         private readonly ILog _log;
         private readonly string _instanceId;
-        private readonly CwsController _cws;
         private LicencingServerClient _client;
 
+        /// <remarks>The app is a page that reaches the instance's API itself, so the CWS controller is not needed here.</remarks>
         public ProductWrapperManager(ILog log, string instanceId, CwsController cws)
         {
             _log = log;
             _instanceId = instanceId;
-            _cws = cws;
         }
 
         /// <summary>
@@ -31,7 +30,7 @@ namespace Sellevan.Selvilin.HomeAway.Startup
         {
             _client = client;
             AppDeployer.Deploy();
-            _log.Event(LogEventLevel.Info, "Product app deployed at {Url}; API served: {Served}.", BuildAppUrl(), _cws != null);
+            _log.Event(LogEventLevel.Info, "Product app deployed at {Url}.", BuildAppUrl());
             if (onDeployed != null)
             {
                 onDeployed(BuildAppUrl());

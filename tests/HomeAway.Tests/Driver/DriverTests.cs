@@ -29,7 +29,7 @@ namespace HomeAway.Tests.Driver
             return result;
         }
 
-        private static Crestron.DeviceDrivers.EntityModel.Data.ConfigurationItemErrors Configure(
+        private static ConfigurationItemErrors Configure(
             DriverController c, DataDrivenConfigurationController.ApplyConfigurationAction action, string step, params string[] pairs)
         {
             var values = new Dictionary<string, DriverEntityValue?>();

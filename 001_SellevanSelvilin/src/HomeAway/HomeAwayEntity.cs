@@ -1265,8 +1265,12 @@ namespace Sellevan.Selvilin.HomeAway
             _settings.KnownRooms = rooms.Select(r => new KnownRoom { Id = r.Id, Name = r.Name }).ToList();
             HomeAwaySettingsStore.Save(_settings);
 
-            RegisterRoomCapabilities(rooms);
-            NotifyAllRoomStates();
+            // The startup pass and a panel refresh can run at once, so the set is changed under its own lock.
+            lock (_registeredRooms)
+            {
+                RegisterRoomCapabilities(rooms);
+                NotifyAllRoomStates();
+            }
             // The definition file is rewritten on every refresh. The changed flag gates only the
             // definition-changed event.
             RefreshUi();

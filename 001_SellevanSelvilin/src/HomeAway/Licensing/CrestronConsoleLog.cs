@@ -13,7 +13,7 @@ namespace Sellevan.Selvilin.HomeAway.Licensing
         private const string Prefix = "[HomeAway] ";
 
         /// <inheritdoc />
-        public LogEventLevel LogLevel { get; set; }
+        public LogEventLevel LogLevel { get; set; } = LogEventLevel.Debug;
 
         /// <inheritdoc />
         public ILog ForContext(string context) => this;
@@ -22,7 +22,7 @@ namespace Sellevan.Selvilin.HomeAway.Licensing
         public ILog ForContext(string context, string value) => this;
 
         /// <inheritdoc />
-        public bool IsEnabledForLevel(LogEventLevel level) => level >= LogEventLevel.Debug;
+        public bool IsEnabledForLevel(LogEventLevel level) => level >= LogLevel;
 
         /// <inheritdoc />
         /// <remarks>This implementation has no underlying logging library, so it returns <see langword="null"/>.</remarks>

@@ -16,7 +16,7 @@ namespace Sellevan.HomeAway.Engine.Pyng
 
         /// <summary>
         /// The processor's synthetic "whole house" room, which is never an
-        /// operator-recordable scheduling room. ENGINE-2016-027
+        /// operator-recordable scheduling room.
         /// </summary>
         public bool IsWholeHouse =>
             string.Equals(Name, PyngRooms.WholeHouseName, StringComparison.OrdinalIgnoreCase);
@@ -25,13 +25,13 @@ namespace Sellevan.HomeAway.Engine.Pyng
     /// <summary>A scene from <c>cws/api/scenes</c>.</summary>
     /// <remarks>
     /// Deliberately carries no per-scene ON/OFF direction: recalling a captured
-    /// scene id restores the lighting state that scene recalls. ENGINE-PROC-001
+    /// scene id restores the lighting state that scene recalls.
     /// </remarks>
     public sealed class PyngScene
     {
         /// <summary>
         /// The type that marks a lighting scene. Lighting scenes often carry no
-        /// type at all, so an ABSENT type also means lighting. ENGINE-2016-029
+        /// type at all, so an ABSENT type also means lighting.
         /// </summary>
         public const string LightingType = "Lighting";
 
@@ -40,7 +40,6 @@ namespace Sellevan.HomeAway.Engine.Pyng
 
         /// <summary>
         /// A room's inactive scenes must NEVER be recorded or recalled.
-        /// ENGINE-2016-027
         /// </summary>
         public bool IsActive { get; set; }
 
@@ -55,7 +54,7 @@ namespace Sellevan.HomeAway.Engine.Pyng
             string.IsNullOrEmpty(Type) || Type.Equals(LightingType, StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>Policy over the captured room catalogue. ENGINE-2016-027/028</summary>
+    /// <summary>Policy over the captured room catalogue.</summary>
     public static class PyngRooms
     {
         public const string WholeHouseName = "Whole House";
@@ -75,7 +74,7 @@ namespace Sellevan.HomeAway.Engine.Pyng
         }
     }
 
-    /// <summary>Policy over a catalogue of <see cref="PyngScene"/>. ENGINE-2016-027/029</summary>
+    /// <summary>Policy over a catalogue of <see cref="PyngScene"/>.</summary>
     public static class PyngScenes
     {
         /// <summary>
@@ -108,8 +107,8 @@ namespace Sellevan.HomeAway.Engine.Pyng
     /// <summary>
     /// The processor's web API routes.
     ///
-    /// The token authenticates the endpoint, not the caller - see JS-SIMPL-VALIDATION.md
-    /// section 1 - so nothing on these routes may rely on who asked.
+    /// The token authenticates the endpoint, not the caller, so nothing on these
+    /// routes may rely on who asked.
     /// </summary>
     public static class PyngRoutes
     {
@@ -136,7 +135,7 @@ namespace Sellevan.HomeAway.Engine.Pyng
         /// <paramref name="host"/> is a parameter because the captured module reads
         /// it from CIPInterface.Host (PyngPilot's base URL is
         /// <c>https://{Host}/cws/api/</c>) while the 2016 driver hard-codes
-        /// <c>localhost</c>. See ENGINE-SIMPL-005.
+        /// <c>localhost</c>.
         /// </summary>
         public static string Url(string route, string host = "localhost", bool secure = true)
         {

@@ -16,7 +16,7 @@ namespace Sellevan.HomeAway.Engine.Troubleshooting
     /// (*Archive/2016source/HomeAwayV16-TroubleShooter*) and decided hidden settings
     /// from whichever variable happened to be declared, so <c>AwayInterval1</c>
     /// being the highest declared setting has been summarised as INVALID since
-    /// before the last release. ENGINE-TROUBLESHOOT-005. The checks are unchanged
+    /// before the last release. The checks are unchanged
     /// in this replacement; the evaluator now runs where its failures can be shown.
     /// </remarks>
     public static class HomeAwayTroubleshootEvaluator
@@ -245,7 +245,6 @@ namespace Sellevan.HomeAway.Engine.Troubleshooting
             // simulates instead, and says so. So this is never Fail - failing here
             // would paint every fresh install as broken. It is Warn, with advice
             // that matches what Vacation Mode will actually do.
-            // ENGINE-TROUBLESHOOT-004
             if (!c.CanEnterAwayMode)
             {
                 // The wording follows whatever PlaybackModeSelector would actually choose, so the

@@ -11,7 +11,6 @@ namespace Sellevan.HomeAway.Engine.Troubleshooting
     /// row counts) and can only run on the appliance, but every judgement made from
     /// its output is in <see cref="HomeAwayTroubleshootEvaluator"/>, which runs with
     /// no network and no filesystem - the same split <see cref="Week.Coverage"/> has.
-    /// ENGINE-TROUBLESHOOT-001
     /// </summary>
     public sealed class ProbeResults
     {
@@ -67,7 +66,7 @@ namespace Sellevan.HomeAway.Engine.Troubleshooting
         /// When the recorder started, or null if it has never run. A fresh install
         /// legitimately has an empty database for up to one cadence interval, so
         /// "nothing recorded" reads differently from "nothing recorded and it has
-        /// been ticking for an hour". ENGINE-TROUBLESHOOT-003
+        /// been ticking for an hour".
         /// </summary>
         public DateTime? RecorderStartedAt { get; set; }
 
@@ -80,9 +79,9 @@ namespace Sellevan.HomeAway.Engine.Troubleshooting
         /// <summary>
         /// Slot count by weekday, or null when coverage was not measured. Empty days
         /// are meaningful: an installer needs to see which day failed to fill, not
-        /// only that one did. ENGINE-SPOOL-001 keeps the
+        /// only that one did. Coverage keeps the
         /// <see cref="Week.DayCoverage.FilledSlots"/> definition so a busy day cannot
-        /// look ready too early. ENGINE-TROUBLESHOOT-004
+        /// look ready too early.
         /// </summary>
         public WeekCoverage Coverage { get; set; }
     }

@@ -9,7 +9,7 @@ namespace Sellevan.HomeAway.Engine.Troubleshooting
     /// <see cref="ReportText"/> is the text an installer pastes into a support
     /// request - the same role the 2016 setup page's copy-to-clipboard TEXTAREA
     /// played. Building it here, once, means the HTML page and the driver's SIMPL
-    /// panel can never show different reports. ENGINE-HTML-002
+    /// panel can never show different reports.
     /// </summary>
     public sealed class TroubleshootReport
     {

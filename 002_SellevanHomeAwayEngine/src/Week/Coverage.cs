@@ -7,14 +7,14 @@ namespace Sellevan.HomeAway.Engine.Week
     /// Works out how much of the week the recorder has filled.
     ///
     /// "Can we play for the week?" is answered in one place. The troubleshooter and
-    /// the playback planner must use this same test - ENGINE-TROUBLESHOOT-002 - or a
+    /// the playback planner must use this same test, or a
     /// house that tells you it is ready will still be simulated on the night.
     /// </summary>
     public static class Coverage
     {
         /// <summary>
         /// A day with at least this share of its slots recorded is fit to serve
-        /// Vacation Mode. ENGINE-TROUBLESHOOT-004
+        /// Vacation Mode.
         /// </summary>
         public const double MinimumFillRatio = 0.80;
 
@@ -37,7 +37,7 @@ namespace Sellevan.HomeAway.Engine.Week
         /// <summary>
         /// Assesses a week from the number of distinct recorded slots on each day.
         /// Days absent from <paramref name="filledSlotsPerDay"/> count as empty, so
-        /// this works on the sparse output of a count query. ENGINE-SPOOL-001
+        /// this works on the sparse output of a count query.
         /// </summary>
         /// <remarks>
         /// Assess a single day by passing one entry:

@@ -9,9 +9,9 @@ namespace Sellevan.HomeAway.Engine.Week
     /// <para>
     /// <see cref="FilledSlots"/> is the number of distinct five-minute slots that
     /// have at least one recorded scene, not the number of scene rows - every
-    /// room's recorded scene occupies its own row, and the count has to stay in
-    /// ENGINE-SPOOL-001 so a seven-room house cannot look 35 minutes ahead of
-    /// schedule. ENGINE-SPOOL-011
+    /// room's recorded scene occupies its own row, and the count has to stay per
+    /// slot so a seven-room house cannot look 35 minutes ahead of
+    /// schedule.
     /// </para>
     /// </remarks>
     public sealed class DayCoverage

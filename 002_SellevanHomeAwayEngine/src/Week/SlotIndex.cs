@@ -5,14 +5,14 @@ namespace Sellevan.HomeAway.Engine.Week
     /// <summary>
     /// Maps times onto the week's five-minute slots.
     ///
-    /// ENGINE-SPOOL-001 keeps the Pyng 288-slot shape on purpose: 04:14:30 belongs
+    /// This keeps the Pyng 288-slot shape on purpose: 04:14:30 belongs
     /// to slot 51 and its wall-clock end is 04:15:00.
     /// </summary>
     /// <remarks>
     /// 2016 duplicated this mapping in four places - both Spooler.cs files, the
     /// troubleshooter, and the mode changer - and two of them used different bases,
     /// so a record stamped 23:59 while the database was on UTC+1 sorted as a clock
-    /// time nearly an hour late. ENGINE-SPOOL-003. There is exactly one here.
+    /// time nearly an hour late. There is exactly one here.
     /// <c>date.tt</c> asks the same question with T-SQL's <c>DATEPART(dw)</c> and
     /// gets a different answer for the same reason.
     /// </remarks>
@@ -29,7 +29,7 @@ namespace Sellevan.HomeAway.Engine.Week
         /// <summary>
         /// The table is one-based, matching <c>seqNo</c>, the <c>RowNo</c> column the
         /// spooler fills and <c>DATEDIFF(mi, 0, roundedtime) / 5 + 1</c>, which is what
-        /// 2016 computed and the TEST database still holds. ENGINE-SPOOL-001
+        /// 2016 computed and the TEST database still holds.
         /// </summary>
         public const int FirstIndex = 1;
         /// <summary>
@@ -40,7 +40,7 @@ namespace Sellevan.HomeAway.Engine.Week
         /// <summary>
         /// Which five-minute slot a time of day falls in.
         ///
-        /// ENGINE-TIME-001: the engine rounds every scene loaded from the processor
+        /// The engine rounds every scene loaded from the processor
         /// BEFORE it records it. A scene that fires at 00:00:00 and one that fires at
         /// 00:00:04 mean the same thing, and the spooler must treat them as the same
         /// slot. A scene dated 00:58 on the following day (the refresh lag) must land
@@ -61,7 +61,7 @@ namespace Sellevan.HomeAway.Engine.Week
                     "Expected a time of day in [00:00:00, 24:00:00).");
             }
 
-            // Integer division, not rounding: 04:14:30 is slot 51, not 52. ENGINE-TIME-003
+            // Integer division, not rounding: 04:14:30 is slot 51, not 52.
             return (int) (timeOfDay.TotalMinutes / SlotMinutes) + FirstIndex;
         }
 

@@ -9,7 +9,7 @@ namespace Sellevan.HomeAway.Engine.Week
     /// </summary>
     /// <remarks>
     /// This is the single answer to "can Vacation Mode play from the recorded
-    /// schedule, or does it have to simulate?" ENGINE-TROUBLESHOOT-002: it must
+    /// schedule, or does it have to simulate?" It must
     /// use the same sufficiency test the playback planner will use when the driver
     /// leaves Home mode, and the troubleshooter only displays and advises on it.
     ///
@@ -52,7 +52,7 @@ namespace Sellevan.HomeAway.Engine.Week
         /// <summary>
         /// True once at least one full day is recorded, which is when the driver may
         /// leave Home mode at all - <see cref="Coverage.MinimumFillRatio"/>'s whole
-        /// job. ENGINE-TROUBLESHOOT-004
+        /// job.
         /// </summary>
         public bool CanEnterAwayMode => SufficientDays.Count > 0;
 
@@ -63,15 +63,14 @@ namespace Sellevan.HomeAway.Engine.Week
         /// </summary>
         /// <remarks>
         /// If none is full the house simulates instead, and neither the replaced
-        /// days nor this one are touched - ENGINE-TROUBLESHOOT-007 says this must
-        /// degrade to simulation instead of mutating recorded data. ENGINE-AWAY-005
+        /// days nor this one are touched: this must
+        /// degrade to simulation instead of mutating recorded data.
         /// </remarks>
         public DayCoverage DonorDay => Days.FirstOrDefault(d => d.IsSufficient);
 
         /// <summary>
         /// The day with the most recorded data, breaking ties towards Sunday - the
         /// finest donor there is when no day reaches the threshold.
-        /// ENGINE-TROUBLESHOOT-007's "fewest missing slots or best day"
         /// </summary>
         public DayCoverage RichestDay => Days
             .OrderByDescending(d => d.FilledSlots)
@@ -82,7 +81,6 @@ namespace Sellevan.HomeAway.Engine.Week
         /// The short days Hybrid mode would fill from <see cref="DonorDay"/>.
         /// Empty when there is no donor, because the house will simulate: nothing
         /// is copied and nothing in recorded data is overwritten.
-        /// ENGINE-TROUBLESHOOT-002
         /// </summary>
         public IList<DayOfWeek> DaysNeedingCopy => CanEnterAwayMode
             ? InsufficientDays.Select(d => d.Day).ToList()

@@ -1,5 +1,7 @@
 using System;
 using Newtonsoft.Json;
+using Sellevan.Crestron.Cws;
+using Sellevan.Cws.Interfaces;
 
 namespace Sellevan.Selvilin.Health
 {
@@ -12,7 +14,7 @@ namespace Sellevan.Selvilin.Health
 
         private readonly IHealthSource _source;
 
-        public HealthEndpoint(Sellevan.Crestron.Cws.CwsController controller, IHealthSource source)
+        public HealthEndpoint(CwsController controller, IHealthSource source)
         {
             if (controller == null) throw new ArgumentNullException("controller");
             if (source == null) throw new ArgumentNullException("source");
@@ -22,7 +24,7 @@ namespace Sellevan.Selvilin.Health
             // then simply not served.
             try
             {
-                controller.RegisterHandler(RouteName, new Action<Sellevan.Cws.Interfaces.IHttpCwsRequest, Sellevan.Cws.Interfaces.IHttpCwsResponse>(Handle));
+                controller.RegisterHandler(RouteName, Handle);
             }
             catch (Exception)
             {
@@ -30,7 +32,7 @@ namespace Sellevan.Selvilin.Health
             }
         }
 
-        private void Handle(Sellevan.Cws.Interfaces.IHttpCwsRequest request, Sellevan.Cws.Interfaces.IHttpCwsResponse response)
+        private void Handle(IHttpCwsRequest request, IHttpCwsResponse response)
         {
             try
             {
@@ -44,7 +46,7 @@ namespace Sellevan.Selvilin.Health
             }
         }
 
-        private static void Respond(Sellevan.Cws.Interfaces.IHttpCwsResponse response, int status, string apiStatus, object data)
+        private static void Respond(IHttpCwsResponse response, int status, string apiStatus, object data)
         {
             response.SetStatusCode(status);
             response.SetContentType("application/json");

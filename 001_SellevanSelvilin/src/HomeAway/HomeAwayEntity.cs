@@ -41,7 +41,7 @@ namespace Sellevan.Selvilin.HomeAway
     ///
     /// Everything persistent is SQLite; Crestron Home's own config database never sees the recording.
     /// </summary>
-    public class HomeAwayEntity : ReflectedAttributeDriverEntity, ICommissioningHost, Sellevan.Selvilin.Health.IHealthSource
+    public class HomeAwayEntity : ReflectedAttributeDriverEntity, ICommissioningHost, IHealthSource
     {
         private readonly ILog _log;
         private readonly LicenceManager _licence;
@@ -650,7 +650,7 @@ namespace Sellevan.Selvilin.HomeAway
         /// configuration step - a thrown exception there is the "Please contact your Administrator"
         /// dialog rather than a message the person in front of the panel can act on.
         /// </summary>
-        private ConfigurationItemErrors ApplyLocation(System.Collections.Generic.IDictionary<string, System.Nullable<DriverEntityValue>> values)
+        private ConfigurationItemErrors ApplyLocation(IDictionary<string, DriverEntityValue?> values)
         {
             var changed = false;
 
@@ -890,7 +890,7 @@ namespace Sellevan.Selvilin.HomeAway
         private ConfigurationItemErrors ApplyConfigurationItems(
             DataDrivenConfigurationController.ApplyConfigurationAction action,
             string stepId,
-            System.Collections.Generic.IDictionary<string, System.Nullable<DriverEntityValue>> values)
+            IDictionary<string, DriverEntityValue?> values)
         {
             var step = string.IsNullOrEmpty(stepId) ? "(none)" : stepId;
 
@@ -916,7 +916,7 @@ namespace Sellevan.Selvilin.HomeAway
         private ConfigurationItemErrors ApplyConfigurationItemsCore(
             DataDrivenConfigurationController.ApplyConfigurationAction action,
             string stepId,
-            System.Collections.Generic.IDictionary<string, System.Nullable<DriverEntityValue>> values)
+            IDictionary<string, DriverEntityValue?> values)
         {
             var licenceKey = ReadString(values, "LicenceKey");
 
@@ -1058,10 +1058,10 @@ namespace Sellevan.Selvilin.HomeAway
         /// Reads a text field's value by id, for the setup pages.
         /// </summary>
         private static string ReadString(
-            System.Collections.Generic.IDictionary<string, System.Nullable<DriverEntityValue>> values,
+            IDictionary<string, DriverEntityValue?> values,
             string id)
         {
-            System.Nullable<DriverEntityValue> value;
+            DriverEntityValue? value;
             // A null dictionary, a missing id and a value with no content all give null, which
             // callers treat as "not submitted".
             return values != null && values.TryGetValue(id, out value) && value.HasValue
@@ -1392,7 +1392,7 @@ namespace Sellevan.Selvilin.HomeAway
         /// Reads a panel switch's boolean value, falling back to parsing its text when the typed read
         /// fails.
         /// </summary>
-        private static bool ReadBool(System.Collections.Generic.IDictionary<string, DriverEntityValue> args)
+        private static bool ReadBool(IDictionary<string, DriverEntityValue> args)
         {
             if (args == null)
                 return false;
@@ -1522,8 +1522,8 @@ namespace Sellevan.Selvilin.HomeAway
                     _repository, _pyng,
                     () => _settings,
                     () => _licence != null && _licence.IsLicensed,
-                    () => _recorder == null ? (DateTime?)null : _recorder.LastRecordedAt,
-                    () => _recorder == null ? (DateTime?)null : _recorder.StartedAt);
+                    () => _recorder == null ? null : _recorder.LastRecordedAt,
+                    () => _recorder == null ? null : _recorder.StartedAt);
 
                 _cws = new CwsController(_instanceId, _log.ForContext("Cws"));
                 _commissioningApi = new CommissioningApi(_cws, this, RoutePrefix);
@@ -1672,7 +1672,7 @@ namespace Sellevan.Selvilin.HomeAway
                 CoveragePercent = coverage.Percent,
                 Mode = _settings.Mode.ToString(),
                 PlannedMode = PlaybackModeSelector.Resolve(_settings.Mode, coverage).ToString(),
-                RoomsThatCannotSimulate = NamesOf(_simulated == null ? (IList<int>)new List<int>() : _simulated.RoomsThatCannotSimulate, rooms),
+                RoomsThatCannotSimulate = NamesOf(_simulated == null ? new List<int>() : _simulated.RoomsThatCannotSimulate, rooms),
                 LastEvent = latest == null ? null : latest.Message,
                 LastEventTime = latest == null ? null : latest.Time
             };
@@ -1733,7 +1733,7 @@ namespace Sellevan.Selvilin.HomeAway
         {
             var grid = _repository.GetSlotGrid();
             // 288 five-minute slots make exactly one day of 1440 minutes.
-            var view = new SlotGridView { SlotsPerDay = 288, SlotMinutes = 5 };
+            var view = new SlotGridView { SlotsPerDay = SlotIndex.SlotsPerDay, SlotMinutes = SlotIndex.SlotMinutes };
 
             foreach (DayOfWeek day in Enum.GetValues(typeof(DayOfWeek)))
             {
@@ -1745,7 +1745,7 @@ namespace Sellevan.Selvilin.HomeAway
 
                 // Slots are numbered 1 to 288, not from 0. A slot with no stored count reads as 0,
                 // so every row always has 288 entries.
-                for (var slot = 1; slot <= 288; slot++)
+                for (var slot = SlotIndex.FirstIndex; slot <= SlotIndex.LastIndex; slot++)
                 {
                     int value;
                     row.Counts.Add(counts.TryGetValue(slot, out value) ? value : 0);

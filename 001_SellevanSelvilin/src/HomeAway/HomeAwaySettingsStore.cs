@@ -5,6 +5,8 @@ using System.Text;
 using System.Linq;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Sellevan.HomeAway.Engine.Playback;
 using Sellevan.HomeAway.Engine.Week;
 using SimplSharpConsole = Crestron.SimplSharp.CrestronConsole;
 
@@ -28,10 +30,10 @@ namespace Sellevan.Selvilin.HomeAway
         /// Stored as enum names, not numbers, so reordering PlaybackMode members keeps old files
         /// readable but renaming a member does not.
         /// </summary>
-        [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
-        public Sellevan.HomeAway.Engine.Playback.PlaybackMode Mode { get; set; }
-        [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
-        public Sellevan.HomeAway.Engine.Playback.PlaybackMode ResolvedMode { get; set; }
+        [JsonConverter(typeof(StringEnumConverter))]
+        public PlaybackMode Mode { get; set; }
+        [JsonConverter(typeof(StringEnumConverter))]
+        public PlaybackMode ResolvedMode { get; set; }
         public DateTime? AwayUntil { get; set; } = null;
         public bool JitterEnabled { get; set; }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Crestron.SimplSharp.CrestronIO;
 using Sellevan.Selvilin.HomeAway.Data;
 using Sellevan.Selvilin.HomeAway.Pyng;
@@ -55,8 +56,8 @@ namespace Sellevan.Selvilin.HomeAway.Commissioning
                 Licensed = Safely(_isLicensed, false),
                 AwayModeActive = settings.AwayModeActive,
                 DatabasePath = SqLiteBaseRepository.DbFile,
-                LastRecordedAt = Safely(_lastRecordedAt, (DateTime?)null),
-                RecorderStartedAt = Safely(_recorderStartedAt, (DateTime?)null)
+                LastRecordedAt = Safely(_lastRecordedAt, null),
+                RecorderStartedAt = Safely(_recorderStartedAt, null)
             };
 
             // Each probe catches its own exceptions, so a failing API still lets the database
@@ -86,8 +87,7 @@ namespace Sellevan.Selvilin.HomeAway.Commissioning
                 var recordable = PyngRooms.Recordable(rooms);
                 // Counts only recordable rooms the settings include, so it can be lower than
                 // RoomCount.
-                probe.ParticipatingRoomCount =
-                    System.Linq.Enumerable.Count(recordable, r => settings.IsIncluded(r.Id));
+                probe.ParticipatingRoomCount = recordable.Count(r => settings.IsIncluded(r.Id));
                 probe.SceneCount = _pyng.GetScenes().Count;
             }
             catch (Exception ex)

@@ -1,3 +1,4 @@
+using System;
 using Sellevan.Selvilin.HomeAway.Commissioning;
 using Sellevan.Cws;
 using Sellevan.Cws.Interfaces;
@@ -149,20 +150,20 @@ namespace Sellevan.Selvilin.HomeAway.Cws
 
         private static bool IsPost(IHttpCwsRequest request)
         {
-            return string.Equals(request.HttpMethod, "POST", System.StringComparison.OrdinalIgnoreCase);
+            return string.Equals(request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
         /// Every handler runs through here, so an exception becomes a 500 with status "error" and
         /// the innermost exception's message as data.
         /// </summary>
-        private static void Guard(IHttpCwsResponse response, System.Action body)
+        private static void Guard(IHttpCwsResponse response, Action body)
         {
             try
             {
                 body();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Respond(response, 500, ApiStatus.Error, ex.GetBaseException().Message);
             }

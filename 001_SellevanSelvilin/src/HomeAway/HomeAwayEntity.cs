@@ -617,8 +617,7 @@ namespace Sellevan.Selvilin.HomeAway
             {
                 // Calling this while already away goes through the whole path again: it
                 // re-evaluates coverage, re-resolves the mode and resets AwayModeSince to now.
-                var counts = _repository.CountFilledSlotsPerDay();
-                var coverage = Coverage.Evaluate(counts);
+                var coverage = Coverage.Evaluate(_repository.CountFilledSlotsPerDay());
 
                 _donorDay = coverage.DonorDay?.Day;
 
@@ -1450,18 +1449,18 @@ namespace Sellevan.Selvilin.HomeAway
             var suffix = SanitiseForRoute(driverId);
 
             // No usable driver id gives the room-based form alone.
-            var base0 = string.IsNullOrEmpty(suffix) ? legacy : legacy + "_" + suffix;
+            var baseId = string.IsNullOrEmpty(suffix) ? legacy : legacy + "_" + suffix;
 
             lock (ClaimedInstanceIds)
             {
                 // A collision is treated as normal: every claim walks off to a free suffix, which
                 // earns a distinct id for every instance in this process.
-                var chosen = base0;
+                var chosen = baseId;
                 // Counting starts at 2, so the first copy keeps the plain name, the second gets
-                // "_2", the third "_3". Each candidate is built from base0, so the suffixes never
+                // "_2", the third "_3". Each candidate is built from baseId, so the suffixes never
                 // stack.
                 for (var attempt = 2; ClaimedInstanceIds.Contains(chosen); attempt++)
-                    chosen = base0 + "_" + attempt;
+                    chosen = baseId + "_" + attempt;
 
                 ClaimedInstanceIds.Add(chosen);
 
@@ -1777,7 +1776,7 @@ namespace Sellevan.Selvilin.HomeAway
         public EventWindowsView GetEventWindows()
         {
             var plan = _dailyEvents == null ? null : _dailyEvents.Today;
-            var bounds = RandomEventScheduler.MorningDefaults;
+            var morning = RandomEventScheduler.MorningDefaults;
             var evening = RandomEventScheduler.EveningDefaults;
 
             // A range is written from the earliest start hour to the last minute of the latest
@@ -1789,10 +1788,10 @@ namespace Sellevan.Selvilin.HomeAway
                 MorningEnd = plan == null ? null : plan.Morning.End.ToString("hh\\:mm"),
                 EveningStart = plan == null ? null : plan.Evening.Start.ToString("hh\\:mm"),
                 EveningEnd = plan == null ? null : plan.Evening.End.ToString("hh\\:mm"),
-                MorningRange = bounds.EarliestStartHour + ":00 - " + bounds.LatestStartHour + ":59",
+                MorningRange = morning.EarliestStartHour + ":00 - " + morning.LatestStartHour + ":59",
                 EveningRange = evening.EarliestStartHour + ":00 - " + evening.LatestStartHour + ":59",
-                MinDurationMinutes = bounds.MinDurationMinutes,
-                MaxDurationMinutes = bounds.MaxDurationMinutes
+                MinDurationMinutes = morning.MinDurationMinutes,
+                MaxDurationMinutes = morning.MaxDurationMinutes
             };
         }
 

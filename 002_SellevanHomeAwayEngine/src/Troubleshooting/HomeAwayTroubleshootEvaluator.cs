@@ -249,7 +249,7 @@ namespace Sellevan.HomeAway.Engine.Troubleshooting
             {
                 // The wording follows whatever PlaybackModeSelector would actually choose, so the
                 // advice cannot contradict the playback.
-                string intent = Playback.PlaybackModeSelector.Resolve(PlaybackMode.Auto, c) == PlaybackMode.Blended
+                string intent = PlaybackModeSelector.Resolve(PlaybackMode.Auto, c) == PlaybackMode.Blended
                     ? "replay what has been recorded and simulate the rest"
                     : "simulate a plausible day from each room's All On / All Off scenes";
                 return new CheckResult(

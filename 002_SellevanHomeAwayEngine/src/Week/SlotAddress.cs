@@ -30,9 +30,8 @@ namespace Sellevan.HomeAway.Engine.Week
             // Unchecked lets large products wrap instead of throwing in checked builds.
             unchecked
             {
-                var hash = (int)Day;
                 // Multiplication binds before XOR: Monday, index 3 gives 397 ^ 3 = 398.
-                return hash * 397 ^ Index;
+                return (int)Day * 397 ^ Index;
             }
         }
 

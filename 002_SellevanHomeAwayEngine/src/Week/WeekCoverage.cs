@@ -24,7 +24,7 @@ namespace Sellevan.HomeAway.Engine.Week
         /// </summary>
         internal WeekCoverage(IList<DayCoverage> days)
         {
-            Days = days.OrderBy(d => (int) d.Day).ToList();
+            Days = days.OrderBy(d => d.Day).ToList();
         }
 
         /// <summary>Every weekday present, even one with nothing recorded.</summary>
@@ -74,7 +74,7 @@ namespace Sellevan.HomeAway.Engine.Week
         /// </summary>
         public DayCoverage RichestDay => Days
             .OrderByDescending(d => d.FilledSlots)
-            .ThenBy(d => (int) d.Day)
+            .ThenBy(d => d.Day)
             .First();
 
         /// <summary>

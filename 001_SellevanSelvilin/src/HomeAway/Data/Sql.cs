@@ -59,18 +59,18 @@ namespace Sellevan.Selvilin.HomeAway.Data
                 // Records whether the parameters exist yet: the first set creates them, and each
                 // later set only overwrites values by name. A name missing from a later set keeps
                 // its previous value. An empty sequence runs nothing.
-                bool first = false;
+                bool parametersCreated = false;
 
                 foreach (IDictionary<string, object> set in parameterSets)
                 {
-                    if (!first)
+                    if (!parametersCreated)
                     {
                         foreach (KeyValuePair<string, object> parameter in set)
                         {
                             command.Parameters.AddWithValue(parameter.Key, parameter.Value);
                         }
 
-                        first = true;
+                        parametersCreated = true;
                     }
                     else
                     {

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Sellevan.HomeAway.Engine.Playback;
 using Sellevan.HomeAway.Engine.Week;
-using SimplSharpConsole = Crestron.SimplSharp.CrestronConsole;
 
 namespace Sellevan.Selvilin.HomeAway
 {
@@ -106,7 +105,7 @@ namespace Sellevan.Selvilin.HomeAway
                 }
                 catch (Exception e)
                 {
-                    SimplSharpConsole.PrintLine("[HomeAway] Could not read settings, using defaults: " + e.GetBaseException().Message);
+                    CrestronConsole.PrintLine("[HomeAway] Could not read settings, using defaults: " + e.GetBaseException().Message);
                     return new HomeAwaySettings();
                 }
             }
@@ -138,7 +137,7 @@ namespace Sellevan.Selvilin.HomeAway
                 }
                 catch (Exception e)
                 {
-                    SimplSharpConsole.PrintLine("[HomeAway] Could not save settings: " + e.GetBaseException().Message);
+                    CrestronConsole.PrintLine("[HomeAway] Could not save settings: " + e.GetBaseException().Message);
                 }
             }
         }

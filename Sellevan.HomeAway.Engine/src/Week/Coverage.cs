@@ -48,7 +48,7 @@ namespace Sellevan.HomeAway.Engine.Week
             // A null map throws. An empty map is valid and yields seven days at zero.
             if (filledSlotsPerDay == null) throw new ArgumentNullException(nameof(filledSlotsPerDay));
 
-            var days = new List<DayCoverage>(7);
+            var days = new List<DayCoverage>(SlotIndex.DaysPerWeek);
             // Building from the enum gives exactly seven days, one per weekday. Extra keys in the
             // map are never read.
             foreach (DayOfWeek day in Enum.GetValues(typeof(DayOfWeek)))
